@@ -166,8 +166,7 @@ namespace Torrimex.AppMonitor
             _ApplicationStartupTimer.Interval = int.Parse(_AppSettings["MaxStartupTime"].Replace(",", ""));
             _MustBeResponding = bool.Parse(_AppSettings["MustBeResponding"]);
             _ActionWhenProcessMisbehaving = (AppMonitorAction)Enum.Parse(typeof(AppMonitorAction), _AppSettings["ActionWhenProcessMisbehaving"]);
-            // Unlike the other numbers, this value is parsed without removing commas.
-            _TimeToWaitForGracefulApplicationShutdown = int.Parse(_AppSettings["TimeToWaitForGracefulApplicationShutdown"]);
+            _TimeToWaitForGracefulApplicationShutdown = int.Parse(_AppSettings["TimeToWaitForGracefulApplicationShutdown"].Replace(",", ""));
             _DebuggerAppPath = _AppSettings["DebuggerExecutablePath"];
             _DebuggerAppStartDirectory = _AppSettings["DebuggerExecutableStartupDirector"];
             _DebuggerAppArguments = _AppSettings["DebuggerExecutableArguments"];
