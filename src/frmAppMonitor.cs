@@ -561,6 +561,7 @@ namespace Torrimex.AppMonitor
             // The monitored program is restarted with "/alt_N" in place of its configured
             // arguments. This tells it which alternate just ran.
             StartApp("/alt_" + _AltId);
+            _PollTimer.Start();
         }
 
         private void StartApp()
@@ -1039,8 +1040,10 @@ namespace Torrimex.AppMonitor
             else
             {
                 // With no recovery program configured, this blocks the GUI thread for five seconds
-                // and then returns without restarting anything.
+                // and then starts the program again.
                 Thread.Sleep(5000);
+                StartApp();
+                _PollTimer.Start();
             }
         }
 
@@ -1053,6 +1056,7 @@ namespace Torrimex.AppMonitor
                 // Every recovery run is followed by a fresh start, so a program that keeps failing
                 // loops through startup and recovery.
                 StartApp();
+                _PollTimer.Start();
             }
             ));
         }

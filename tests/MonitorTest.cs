@@ -61,7 +61,7 @@ namespace Torrimex.AppMonitor.Tests
 
         protected object Call(string name, params object[] args)
         {
-            MethodInfo method = Array.Find(typeof(frmAppMonitor).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic),
+            MethodInfo method = Array.Find(typeof(frmAppMonitor).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly),
                                            m => m.Name == name && m.GetParameters().Length == args.Length);
             return method.Invoke(Form, args);
         }
