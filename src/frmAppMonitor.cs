@@ -124,6 +124,10 @@ namespace Torrimex.AppMonitor
             this.chkDisableActionWhenProblemDetected.Text = "Disable Action When Problem Detected";
             this.chkDisableActionWhenProblemDetected.UseVisualStyleBackColor = true;
             // 
+            // _PollTimer
+            // 
+            this._PollTimer.Tick += new System.EventHandler(this._PollTimer_Tick);
+            // 
             // _ApplicationStartupTimer
             // 
             this._ApplicationStartupTimer.Tick += new System.EventHandler(this._ApplicationStartupTimer_Tick);
@@ -910,11 +914,8 @@ namespace Torrimex.AppMonitor
                     StartRestartEventHandlerThread();
                 }
 
-                // The poll handler is wired only here, so if the first start finds no executable,
-                // later starts never poll.
                 if (_MonitoredAppProcess != null)
                 {
-                    _PollTimer.Tick += new EventHandler(_PollTimer_Tick);
                     _PollTimer.Start();
                 }
 
