@@ -1,7 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -135,7 +135,7 @@ namespace Torrimex.AppMonitor.Tests
             {
                 // KillApp asks HasExited of a process that stopped at the signature check.
             }
-            foreach (Form form in new List<Form>(System.Linq.Enumerable.Cast<Form>(Application.OpenForms)))
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
                 form.Close();
             }
