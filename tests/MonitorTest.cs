@@ -69,7 +69,7 @@ namespace Torrimex.AppMonitor.Tests
         /// <summary>
         /// Hands the form a child process the way StartApp's lines after the signature check do.
         /// </summary>
-        protected Process HandChild(string path, string arguments)
+        protected void HandChild(string path, string arguments)
         {
             Child = new Process();
             Child.StartInfo = new ProcessStartInfo(path, arguments);
@@ -79,7 +79,6 @@ namespace Torrimex.AppMonitor.Tests
             Child.EnableRaisingEvents = true;
             StartupTimer.Start();
             Child.Start();
-            return Child;
         }
 
         /// <summary>
