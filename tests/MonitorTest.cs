@@ -138,7 +138,9 @@ namespace Torrimex.AppMonitor.Tests
             {
                 form.Close();
             }
-            if (Child != null && !Child.HasExited)
+            // Closing the form kills the child without waiting, so its exit is awaited before a
+            // second kill, which would fail on a process that is already gone.
+            if (Child != null && !Child.WaitForExit(5000))
             {
                 Child.Kill();
             }
