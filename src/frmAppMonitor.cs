@@ -195,8 +195,8 @@ namespace Torrimex.AppMonitor
 
             try
             {
-                // A failure here leaves this null, and the restart thread then has a null entry in
-                // its wait array.
+                // A failure here leaves this null, and the restart thread then waits on the restart
+                // event alone.
                 _StartupCompletedEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ConfigurationManager.AppSettings["StartupCompletedEventName"]);
             }
             catch
@@ -944,6 +944,8 @@ namespace Torrimex.AppMonitor
             WaitHandle[] waitHandles = new WaitHandle[] { _StartupCompletedEvent,
                                                           _RestartAppEvent,
                                                           };
+            // An event that could not be created is left out, since WaitAny rejects null entries.
+            waitHandles = Array.FindAll(waitHandles, handle => handle != null);
             while (_RunRestartEventHandlerThread)
             {
                 try

@@ -50,5 +50,19 @@ namespace Torrimex.AppMonitor.Tests
             Assert.True(PollTimer.Enabled);
             Assert.True(NotificationShown("Application Requested Restart", "Restarting Application..."));
         }
+
+        [Fact]
+        public void RestartEventIsHandledWhenTheStartupCompletedEventCouldNotBeCreated()
+        {
+            // The constructor leaves the field null when the event cannot be created.
+            Call("StopRestartEventHandlerThread");
+            Set("_StartupCompletedEvent", null);
+            Call("StartRestartEventHandlerThread");
+            HandChild("/bin/sleep", "30");
+
+            SetEvent("RestartApplicationEventName");
+
+            Assert.True(WaitFor(Restarted));
+        }
     }
 }
