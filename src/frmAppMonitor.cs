@@ -540,6 +540,9 @@ namespace Torrimex.AppMonitor
             {
                 Console.WriteLine(ex.ToString());
 
+                // The alternate did not start, so no exit will restart the program. It starts now.
+                StartApp();
+                _PollTimer.Start();
             }
 
         }
@@ -655,7 +658,7 @@ namespace Torrimex.AppMonitor
                     Program.ShowNotification(notifications);
 
                     // The poll timer stays stopped while the alternate program runs. It restarts
-                    // only after the alternate exits and StartApp runs again.
+                    // with StartApp after the alternate exits, or at once if it cannot start.
                     StartAltApp();
                 }
                 //Our appmonitor process is being closed and it should start the AltEXE or canonical EXE

@@ -19,6 +19,16 @@ namespace Torrimex.AppMonitor.Tests
         }
 
         [Fact]
+        public void ExitCodeWithNoAlternateProgramStartsTheProgramAgainWithPolling()
+        {
+            HandChild("/bin/sh", "-c \"exit 2\"");
+            Set("_MonitoredApplicationStartupCompleted", true);
+
+            Assert.True(WaitFor(Restarted));
+            Assert.True(PollTimer.Enabled);
+        }
+
+        [Fact]
         public void ExitCodeZeroStartsTheProgramAgainWithPolling()
         {
             HandChild("/bin/sh", "-c \"exit 0\"");
